@@ -435,8 +435,8 @@ namespace AvatarNameplates
                 Mathf.Clamp(Screen.height / 1080F, .6F, 2.5F));
             // Global GUI color and depth are saved and restored afterwards, so other IMGUI code
             // keeps its settings.
-            var changedColor = GUI.color;
-            var changedDepth = GUI.depth;
+            var savedColor = GUI.color;
+            var savedDepth = GUI.depth;
             GUI.color = Color.white;
             GUI.depth = 30;
             foreach (var pair in entries)
@@ -465,8 +465,8 @@ namespace AvatarNameplates
                 nameStyle.normal.textColor = Color.white;
                 GUI.Label(label, entry.Name, nameStyle);
             }
-            GUI.depth = changedDepth;
-            GUI.color = changedColor;
+            GUI.depth = savedDepth;
+            GUI.color = savedColor;
         }
 
         /// <summary>
