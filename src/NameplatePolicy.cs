@@ -100,10 +100,10 @@ namespace AvatarNameplates
             return result.Length == 0 ? "Игрок" : result.ToString();
         }
 
-        internal static bool Visible(bool ownLobby, bool local, float distance,
+        internal static bool Visible(bool connectedDisplay, bool local, float distance,
             float maximum, float z, float x, float y)
         {
-            return ownLobby && !local && distance >= 0F && distance <= maximum &&
+            return connectedDisplay && !local && distance >= 0F && distance <= maximum &&
                 z > 0F && x >= 0F && x <= 1F && y >= 0F && y <= 1F;
         }
 
